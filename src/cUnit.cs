@@ -35,6 +35,21 @@ public sealed partial class Unit : cUnit
 
     private Unit Me { get { return this; } }
 
+    public Unit(ref cPFO owner, ushort key, short profileKey, string name)
+    {
+        mPFO = owner;
+        mKey = key;
+        mWithWhichProfileKey = profileKey;
+        mName = FreeName(name) ? name : "";
+        mSelfObstacle = new UnitObstacle(this, owner);
+        mPathObstacle = new PathObstacle();
+        mPathObstacle.LandType = -1;
+        mLastUnitObstacles = new List<PointMap>();
+        mLastPathObstacles = new List<PointMap>();
+        mPath = new AStarPath();
+        mCurrentPositionIndex = -1;
+    }
+
     public cPFO SetPFO
     {
         set { mPFO = value; }
@@ -496,6 +511,17 @@ public sealed partial class Unit : cUnit
         cPFO mPFO;
         public cPFO SetPFO { set { mPFO = value; } }
 
+        public UnitObstacle(Unit parentUnit, cPFO owner)
+        {
+            mParentUnit = parentUnit;
+            mPFO = owner;
+            mReadyStrengths = new List<List<float>>();
+            mLandType = -1;
+            mStrengthBrush = -1;
+            mMinThreshold = float.MinValue;
+            mMaxThreshold = float.MaxValue;
+        }
+
         public override bool IsOn
         {
             [return: MarshalAs(UnmanagedType.U1)]
@@ -617,7 +643,7 @@ public sealed partial class Unit : cUnit
         {
             mReadyStrengths.Clear();
 
-            if (mParentUnit.WithWhichProfileKey == -1) return;
+            if (mParentUnit.WithWhichProfileKey == -1 || mPFO == null) return;
             cProfile p = mPFO.Profiles[Convert.ToUInt16(mParentUnit.WithWhichProfileKey)];
 
             float fresult;
