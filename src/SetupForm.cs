@@ -3,8 +3,4 @@ using System.Windows.Forms;
 
 public class SetupForm : Form
 {
-    public SetupForm()
-    {
-        Text = "Pathfinding Object";
-    }
 }

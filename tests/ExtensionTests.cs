@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using System.Threading;
 using PathFinding;
 using Xunit;
@@ -31,6 +32,17 @@ public unsafe class ExtensionTests
 
         Assert.Equal(42, lRect.right);
         Assert.Equal(52, lRect.bottom);
+    }
+
+    [Fact]
+    public void TheDllHoldsTheStringsThatGetObjInfosLoads()
+    {
+        Encoding lBytes = Encoding.GetEncoding(28591);
+        string lDll = lBytes.GetString(File.ReadAllBytes(typeof(Module1).Assembly.Location));
+
+        foreach (string lString in new[] { "Pathfinding Object", "Games graphics and media",
+            "Copyright (C) Games graphics and media", "Finds A* paths for units with profiles over maps" })
+            Assert.Contains(lBytes.GetString(Encoding.Unicode.GetBytes(lString)), lDll);
     }
 
     [Fact]
