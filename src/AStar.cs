@@ -105,6 +105,7 @@ public static class AStar
                 if (u.SelfObstacle.LandType >= 0) lLandType = u.SelfObstacle.LandType;
                 strength = u.SelfObstacle.AddNotOverride ? strength + s : s;
             }
+            if (n.PathObstaclesHere.Count == 0) return lLandType;
             foreach (cUnit u in n.PathObstaclesHere.Where(u => u != mUnit && u.PathedObstacle.IsOn).OrderBy(u => u.PathedObstacle.Priority))
             {
                 if (u.PathedObstacle.LandType >= 0) lLandType = u.PathedObstacle.LandType;

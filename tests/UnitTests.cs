@@ -61,23 +61,23 @@ public class UnitTests
     [Fact]
     public void TheUnitStandsOnTheNodesOfItsBodyAndItsTrail()
     {
-        PFO lWorld = Worlds.Build("S....D", "......");
-        Worlds.Profile(lWorld).SizeNOffset = new Rectangle(0, 0, 1, 2);
+        PFO lWorld = Worlds.Build("S...D.", "......");
+        Worlds.Profile(lWorld).SizeNOffset = new Rectangle(0, 0, 2, 2);
         Unit lUnit = Worlds.Unit(lWorld, 0);
         lUnit.FindPath(null);
         lUnit.Advance(2);
         Map lMap = (Map)lWorld.Maps[0];
 
-        Assert.Equal("2,0 2,1", Where(lMap, n => n.UnitObstaclesHere.Contains(lUnit)));
+        Assert.Equal("2,0 3,0 2,1 3,1", Where(lMap, n => n.UnitObstaclesHere.Contains(lUnit)));
         Assert.Equal("", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit)));
         lUnit.TrailMode = cUnit.eTrail.Forwards;
         Assert.Equal("2,0 3,0 4,0 5,0", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit) && n.LocationSquare.Y == 0));
         lUnit.TrailMode = cUnit.eTrail.Backwards;
-        Assert.Equal("0,0 1,0 2,0", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit) && n.LocationSquare.Y == 0));
+        Assert.Equal("0,0 1,0 2,0 3,0", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit) && n.LocationSquare.Y == 0));
         lUnit.TrailMode = cUnit.eTrail.Position;
-        Assert.Equal("2,0 2,1", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit)));
+        Assert.Equal("2,0 3,0 2,1 3,1", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit)));
         lUnit.TrailMode = cUnit.eTrail.Custom;
-        lUnit.CustomForwardSteps = 2;
+        lUnit.CustomForwardSteps = 1;
         lUnit.CustomBackwardSteps = 1;
         Assert.Equal("1,0 2,0 3,0 4,0", Where(lMap, n => n.PathObstaclesHere.Contains(lUnit) && n.LocationSquare.Y == 0));
     }
