@@ -195,7 +195,8 @@ public static class AStar
                 if (k == to)
                 {
                     List<long> lLeg = new List<long> { k };
-                    while (lParent.ContainsKey(lLeg[0])) lLeg.Insert(0, lParent[lLeg[0]]);
+                    while (lParent.ContainsKey(lLeg[lLeg.Count - 1])) lLeg.Add(lParent[lLeg[lLeg.Count - 1]]);
+                    lLeg.Reverse();
                     for (int l = steps.Count == 0 ? 0 : 1; l < lLeg.Count; l++)
                     {
                         steps.Add(lLeg[l]);
