@@ -2,7 +2,10 @@
 // path finder works over (cPFO), and the extension's world with its save and load (PFO).
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 [Serializable()]
@@ -59,7 +62,7 @@ namespace PathFinding
             {
                 PFO lWorld;
                 using (FileStream lStream = File.OpenRead(fileName))
-                    lWorld = (PFO)new BinaryFormatter().Deserialize(lStream);
+                    lWorld = (PFO)new BinaryFormatter { Binder = new WorldBinder() }.Deserialize(lStream);
                 mUnits = lWorld.mUnits;
                 mProfiles = lWorld.mProfiles;
                 mMaps = lWorld.mMaps;
@@ -74,6 +77,42 @@ namespace PathFinding
                 mLastLoadOK = true;
             }
             catch (Exception) { mLastLoadOK = false; }
+        }
+
+        /// <summary>
+        /// Lets a world file name only the world's own types and the framework types that they hold,
+        /// so that a file cannot make the formatter build any other object.
+        /// </summary>
+        private sealed class WorldBinder : SerializationBinder
+        {
+            private static readonly Type[] mFrameworkTypes = { typeof(string), typeof(Rectangle), typeof(Dictionary<,>), typeof(List<>), typeof(KeyValuePair<,>),
+                EqualityComparer<ushort>.Default.GetType().GetGenericTypeDefinition(), EqualityComparer<string>.Default.GetType().GetGenericTypeDefinition() };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type lType = Type.GetType(typeName + ", " + assemblyName, WorldAssembly, null, true);
+                if (!IsWorldType(lType))
+                    throw new SerializationException(typeName + " is not part of a world.");
+                return lType;
+            }
+
+            private static Assembly WorldAssembly(AssemblyName name)
+            {
+                foreach (Type lType in new[] { typeof(PFO), typeof(object), typeof(Rectangle) })
+                    if (lType.Assembly.GetName().Name == name.Name)
+                        return lType.Assembly;
+                return null;
+            }
+
+            private static bool IsWorldType(Type type)
+            {
+                if (type.IsArray)
+                    return IsWorldType(type.GetElementType());
+                if (type.Assembly == typeof(PFO).Assembly || type.IsPrimitive)
+                    return true;
+                Type lDefinition = type.IsGenericType ? type.GetGenericTypeDefinition() : type;
+                return Array.IndexOf(mFrameworkTypes, lDefinition) >= 0 && Array.TrueForAll(type.GetGenericArguments(), IsWorldType);
+            }
         }
     }
 }

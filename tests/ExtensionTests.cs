@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using PathFinding;
@@ -69,7 +72,23 @@ public unsafe class ExtensionTests
 
         lWorld.LoadWorld(lFile + ".missing");
         Assert.Equal(0, Module1.WorldLoadOK(rdPtr, 0, 0));
+
+        // A file that names a type outside the world is refused rather than built.
+        PFO lForeign = new PFO();
+        typeof(PFO).GetField("mUnits", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(lForeign, new Dictionary<ushort, cUnit>(new ForeignComparer()));
+        lForeign.SaveWorld(lFile);
+        lWorld.LoadWorld(lFile);
+        Assert.Equal(0, Module1.WorldLoadOK(rdPtr, 0, 0));
+        Assert.Same(lLoaded, Worlds.Unit(lWorld, 0));
         File.Delete(lFile);
+    }
+
+    [Serializable]
+    private sealed class ForeignComparer : IEqualityComparer<ushort>
+    {
+        public bool Equals(ushort x, ushort y) { return x == y; }
+        public int GetHashCode(ushort x) { return x; }
     }
 
     [Fact]
