@@ -658,14 +658,12 @@ internal unsafe partial class Module1
 
     internal static unsafe int WorldSaveOK(tagRDATA* rdPtr, int param1, int param2)
     {
-        bool flag = true;
-        return (GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).LastSaveOK == flag) ? 1 : 0;
+        return GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).LastSaveOK ? 1 : 0;
     }
 
     internal static unsafe int WorldLoadOK(tagRDATA* rdPtr, int param1, int param2)
     {
-        bool flag = true;
-        return (GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).LastLoadOK == flag) ? 1 : 0;
+        return GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).LastLoadOK ? 1 : 0;
     }
 
     internal static unsafe int UnitSeparateThreadPathFindDone(tagRDATA* rdPtr, int param1, int param2)
@@ -813,7 +811,6 @@ internal unsafe partial class Module1
     /// <param name="rdPtr">Pointer to the new object.</param>
     internal static unsafe short DestroyRunObject(tagRDATA* rdPtr, int fast)
     {
-        bool flag = true;
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units.Clear();
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles.Clear();
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Maps.Clear();
@@ -830,7 +827,7 @@ internal unsafe partial class Module1
         {
             IntPtr intPtr = new IntPtr(*(int*)num);
             GCHandle gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
-            if (((Thread)gchandle.Target).IsAlive == flag)
+            if (((Thread)gchandle.Target).IsAlive)
             {
                 intPtr = new IntPtr(*(int*)(*(nint*)((nint)rdPtr + 368L)));
                 gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
@@ -1268,9 +1265,8 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (__native_perform_initialization() == flag)
+        if (__native_perform_initialization())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_m_appdomain = (delegate*<void>*)(intPtr.ToPointer());
@@ -1284,8 +1280,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (__native_perform_initialization() == flag)
+        if (__native_perform_initialization())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (delegate*<void>*)(intPtr.ToPointer());
