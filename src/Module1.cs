@@ -490,35 +490,35 @@ internal unsafe partial class Module1
 
     internal static unsafe void menucpy(HMENU__* hTargetMenu, HMENU__* hSourceMenu)
     {
-        int num = GetMenuItemCount(hSourceMenu);
+        int itemCount = GetMenuItemCount(hSourceMenu);
         sbyte* text = (sbyte*)((LocalAlloc(64u, 80u)));
         int i = 0;
-        if (0 < num)
+        if (0 < itemCount)
         {
             do
             {
-                int num2 = (int)(GetMenuItemID(hSourceMenu, i));
-                if (0 == num2)
+                int itemId = (int)(GetMenuItemID(hSourceMenu, i));
+                if (0 == itemId)
                 {
                     AppendMenuA(hTargetMenu, 2048u, 0u, (sbyte*)0);
                 }
                 else
                 {
                     GetMenuStringA(hSourceMenu, (uint)i, text, 80, 1024u);
-                    if (num2 != -1)
+                    if (itemId != -1)
                     {
-                        AppendMenuA(hTargetMenu, GetMenuState(hSourceMenu, (uint)i, 1024u), (uint)num2, text);
+                        AppendMenuA(hTargetMenu, GetMenuState(hSourceMenu, (uint)i, 1024u), (uint)itemId, text);
                     }
                     else
                     {
-                        HMENU__* loadMenuA = CreatePopupMenu();
-                        AppendMenuA(hTargetMenu, 16u, (uint)loadMenuA, text);
-                        menucpy(loadMenuA, GetSubMenu(hSourceMenu, i));
+                        HMENU__* popupMenu = CreatePopupMenu();
+                        AppendMenuA(hTargetMenu, 16u, (uint)popupMenu, text);
+                        menucpy(popupMenu, GetSubMenu(hSourceMenu, i));
                     }
                 }
                 i++;
             }
-            while (i < num);
+            while (i < itemCount);
         }
         LocalFree(text);
     }
@@ -559,10 +559,10 @@ internal unsafe partial class Module1
     internal static unsafe void GetCodeTitle(eventInformations2* eiPtr, short code, short param, short mn, sbyte* strBuf, ushort maxLen)
     {
         eiPtr = GetEvtInfosPtr(eiPtr, code);
-        short num = (short)(*(ushort*)((byte*)eiPtr + 10 + (*(short*)((byte*)eiPtr + 8) + param) * 2));
-        if (num != 0)
+        short stringId = (short)(*(ushort*)((byte*)eiPtr + 10 + (*(short*)((byte*)eiPtr + 8) + param) * 2));
+        if (stringId != 0)
         {
-            LoadStringA(hInstLib, (uint)num, strBuf, maxLen);
+            LoadStringA(hInstLib, (uint)stringId, strBuf, maxLen);
             return;
         }
         HMENU__* loadMenuA = LoadMenuA(hInstLib, (sbyte*)(ushort)(mn));
@@ -672,10 +672,10 @@ internal unsafe partial class Module1
         {
             return 1;
         }
-        nint num = *(nint*)((nint)rdPtr + 368L);
-        if (num != 0U)
+        nint threadWrapAddress = *(nint*)((nint)rdPtr + 368L);
+        if (threadWrapAddress != 0U)
         {
-            IntPtr intPtr = new IntPtr(*(int*)num);
+            IntPtr intPtr = new IntPtr(*(int*)threadWrapAddress);
             GCHandle gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
             if (!((Thread)gchandle.Target).IsAlive)
             {
@@ -762,19 +762,19 @@ internal unsafe partial class Module1
     /// <param name="edPtr">Pointer to the current object's data.</param>
     internal static unsafe short CreateRunObject(tagRDATA* rdPtr, tagEDATA_V1* edPtr, tagCOB* cobPtr)
     {
-        Wrap* ptr = (Wrap*)(@new(4U));
-        Wrap* ptr2;
+        Wrap* memory = (Wrap*)(@new(4U));
+        Wrap* wrap;
         bool constructed = false;
         try
         {
-            if (ptr != null)
+            if (memory != null)
             {
-                ptr2 = ConstructWrap(ptr);
+                wrap = ConstructWrap(memory);
                 constructed = true;
             }
             else
             {
-                ptr2 = null;
+                wrap = null;
                 constructed = true;
             }
         }
@@ -782,11 +782,11 @@ internal unsafe partial class Module1
         {
             if (!constructed)
             {
-                delete(ptr);
+                delete(memory);
             }
         }
-        *(nint*)((nint)rdPtr + 360L) = (nint)ptr2;
-        cPFO profileOwner = GetPfo((PfoRoot*)ptr2);
+        *(nint*)((nint)rdPtr + 360L) = (nint)wrap;
+        cPFO profileOwner = GetPfo((PfoRoot*)wrap);
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles.Add((ushort)0, (cProfile)new Profile(ref profileOwner, 0, "Profile0"));
         cPFO unitOwner = GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L)));
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units.Add((ushort)0, (cUnit)new Unit(ref unitOwner, 0, 0, "Unit0"));
@@ -816,16 +816,16 @@ internal unsafe partial class Module1
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Maps.Clear();
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Transitions.Clear();
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).StrengthBrushes.Clear();
-        Wrap* ptr = (Wrap*)(*(nint*)((nint)rdPtr + 360L));
-        ThreadWrap* ptr2;
-        if (ptr != null)
+        Wrap* wrap = (Wrap*)(*(nint*)((nint)rdPtr + 360L));
+        ThreadWrap* threadWrap;
+        if (wrap != null)
         {
-            DeleteWrap(ptr, 1U);
+            DeleteWrap(wrap, 1U);
         }
-        nint num = *(nint*)((nint)rdPtr + 368L);
-        if (num != 0U)
+        nint threadWrapAddress = *(nint*)((nint)rdPtr + 368L);
+        if (threadWrapAddress != 0U)
         {
-            IntPtr intPtr = new IntPtr(*(int*)num);
+            IntPtr intPtr = new IntPtr(*(int*)threadWrapAddress);
             GCHandle gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
             if (((Thread)gchandle.Target).IsAlive)
             {
@@ -834,10 +834,10 @@ internal unsafe partial class Module1
                 ((Thread)gchandle.Target).Abort();
             }
         }
-        ptr2 = (ThreadWrap*)(*(nint*)((nint)rdPtr + 368L));
-        if (ptr2 != null)
+        threadWrap = (ThreadWrap*)(*(nint*)((nint)rdPtr + 368L));
+        if (threadWrap != null)
         {
-            DeleteThreadWrap(ptr2, 1U);
+            DeleteThreadWrap(threadWrap, 1U);
         }
         return 0;
     }
@@ -1293,10 +1293,10 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe ValueType gcHandle_value(AtExitStruct* atExit)
     {
-        uint num = (uint)(*(int*)atExit);
-        if (num != 0U)
+        uint handle = (uint)(*(int*)atExit);
+        if (handle != 0U)
         {
-            IntPtr intPtr = new IntPtr(num);
+            IntPtr intPtr = new IntPtr(handle);
             return (ValueType)GCHandle.FromIntPtr(intPtr);
         }
         return null;

@@ -37,16 +37,16 @@ internal unsafe partial class Module1
     /// <param name="param1">Key of the unit.</param>
     internal static unsafe short UnitFindPathInSeparateThread(tagRDATA* rdPtr, int param1, int param2)
     {
-        ThreadWrap* ptr = (ThreadWrap*)(*(nint*)((nint)rdPtr + 368L));
-        if (ptr != null)
+        ThreadWrap* lThreadWrap = (ThreadWrap*)(*(nint*)((nint)rdPtr + 368L));
+        if (lThreadWrap != null)
         {
-            DeleteThreadWrap(ptr, 1U);
+            DeleteThreadWrap(lThreadWrap, 1U);
         }
         Unit lUnit = (Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[(ushort)param1];
         Thread lThread = new Thread(() => lUnit.FindPath(null));
-        ptr = (ThreadWrap*)(@new(4U));
-        SetThreadHandleTarget(AllocateThreadHandle((ThreadRoot*)ptr), lThread);
-        *(nint*)((nint)rdPtr + 368L) = (nint)ptr;
+        lThreadWrap = (ThreadWrap*)(@new(4U));
+        SetThreadHandleTarget(AllocateThreadHandle((ThreadRoot*)lThreadWrap), lThread);
+        *(nint*)((nint)rdPtr + 368L) = (nint)lThreadWrap;
         lThread.Start();
         return 0;
     }
