@@ -685,13 +685,6 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    internal static unsafe PFO getRBP(PfoRoot* reference)
-    {
-        IntPtr intPtr = new IntPtr(*(int*)reference);
-        GCHandle gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
-        return (PFO)gchandle.Target;
-    }
-
     internal static unsafe PFO GetPfo(PfoRoot* reference)
     {
         IntPtr intPtr = new IntPtr(*(int*)reference);
@@ -844,7 +837,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void* DeleteWrap(Wrap* @this, uint __flags)
     {
-        FreeRBPHandle((PfoRoot*)(@this));
+        FreePfoHandle((PfoRoot*)(@this));
         if ((__flags & 1U) != 0U)
         {
             delete(@this);
@@ -978,7 +971,7 @@ internal unsafe partial class Module1
     /// </summary>
     /// <param name="reference">Pointer to a C++ object opaque type reference.</param>
     [DebuggerStepThrough]
-    internal static unsafe PfoRoot* AllocateRBPHandle(PfoRoot* reference)
+    internal static unsafe PfoRoot* AllocatePfoHandle(PfoRoot* reference)
     {
         *(int*)reference = (int)(IntPtr)GCHandle.Alloc(null);
         return reference;
@@ -989,7 +982,7 @@ internal unsafe partial class Module1
     /// </summary>
     /// <param name="reference">Pointer to a C++ object opaque type reference.</param>
     [DebuggerStepThrough]
-    internal static unsafe void FreeRBPHandle(PfoRoot* reference)
+    internal static unsafe void FreePfoHandle(PfoRoot* reference)
     {
         IntPtr intPtr = new IntPtr(*(int*)reference);
         System.Runtime.InteropServices.GCHandle gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
@@ -1001,13 +994,13 @@ internal unsafe partial class Module1
     /// Use this function to set what the reference points to.
     /// </summary>
     /// <param name="reference">Pointer to a C++ object opaque type reference.</param>
-    /// <param name="RBP">The new bound managed type.</param>
+    /// <param name="pfo">The new bound managed type.</param>
     [DebuggerStepThrough]
-    internal static unsafe PfoRoot* SetRBPHandleTarget(PfoRoot* reference, PFO RBP)
+    internal static unsafe PfoRoot* SetPfoHandleTarget(PfoRoot* reference, PFO pfo)
     {
         IntPtr intPtr = new IntPtr(*(int*)reference);
         System.Runtime.InteropServices.GCHandle gchandle = (System.Runtime.InteropServices.GCHandle)intPtr;
-        gchandle.Target = RBP;
+        gchandle.Target = pfo;
         return reference;
     }
 

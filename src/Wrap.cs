@@ -24,8 +24,8 @@ internal unsafe partial class Module1
 
     internal static unsafe Wrap* ConstructWrap(Wrap* @this)
     {
-        AllocateRBPHandle((PfoRoot*)@this);
-        SetRBPHandleTarget((PfoRoot*)@this, new PFO());
+        AllocatePfoHandle((PfoRoot*)@this);
+        SetPfoHandleTarget((PfoRoot*)@this, new PFO());
         return @this;
     }
 
