@@ -780,20 +780,20 @@ internal unsafe partial class Module1
         }
         *(nint*)((nint)rdPtr + 360L) = (nint)wrap;
         cPFO profileOwner = GetPfo((PfoRoot*)wrap);
-        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles.Add((ushort)0, (cProfile)new Profile(ref profileOwner, 0, "Profile0"));
+        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles.Add(0, new Profile(ref profileOwner, 0, "Profile0"));
         cPFO unitOwner = GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L)));
-        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units.Add((ushort)0, (cUnit)new Unit(ref unitOwner, 0, 0, "Unit0"));
+        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units.Add(0, new Unit(ref unitOwner, 0, 0, "Unit0"));
         System.Drawing.Size size = new System.Drawing.Size(5, 5);
         cPFO mapOwner = GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L)));
-        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Maps.Add((ushort)0, (cMap)new Map(ref mapOwner, 0, size, "Map0", "Grass", 1f));
-        ((Profile)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles[(ushort)0]).LandAffinity(100, false, 1f, new Profile.AllowedDirs("11111111"), "Grass");
-        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[(ushort)0]).Start = new PointMap((short)1, (short)1, (ushort)0);
-        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[(ushort)0]).Destination = new PointMap((short)89, (short)80, (ushort)0);
-        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[(ushort)0]).FindPath(null);
-        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[(ushort)0]).FindPath(null);
-        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units.Remove((ushort)0);
-        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles.Remove((ushort)0);
-        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Maps.Remove((ushort)0);
+        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Maps.Add(0, new Map(ref mapOwner, 0, size, "Map0", "Grass", 1f));
+        ((Profile)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles[0]).LandAffinity(100, false, 1f, new Profile.AllowedDirs("11111111"), "Grass");
+        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[0]).Start = new PointMap(1, 1, 0);
+        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[0]).Destination = new PointMap(89, 80, 0);
+        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[0]).FindPath(null);
+        ((Unit)GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units[0]).FindPath(null);
+        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Units.Remove(0);
+        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Profiles.Remove(0);
+        GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).Maps.Remove(0);
         GetPfo((PfoRoot*)(*(nint*)((nint)rdPtr + 360L))).LandTypes.Remove("Grass");
         return 0;
     }
