@@ -363,7 +363,7 @@ public sealed partial class Unit : cUnit
         get { return mPath.CrossedMaps; }
     }
 
-    public bool PathUsesTansitions
+    public bool PathUsesTransitions
     {
         [return: MarshalAs(UnmanagedType.U1)]
         get { return mPath.UsesTransitions; }

@@ -22,7 +22,7 @@ public class SearchTests
         Assert.Equal("4,2", Worlds.Steps(lUnit).Split(' ')[5]);
         Assert.Equal("2,3", Worlds.Steps(lUnit).Split(' ')[3]);
         Assert.False(lUnit.PathCrossedMaps);
-        Assert.False(lUnit.PathUsesTansitions);
+        Assert.False(lUnit.PathUsesTransitions);
     }
 
     [Fact]
@@ -131,7 +131,7 @@ public class SearchTests
         Assert.Equal(6, lUnit.StepsInPath);
         Assert.Equal(1, lUnit.GetStep(3).MapKey);
         Assert.True(lUnit.PathCrossedMaps);
-        Assert.True(lUnit.PathUsesTansitions);
+        Assert.True(lUnit.PathUsesTransitions);
         Assert.Equal(7, lUnit.GetTransitionAtItem(3));
         Assert.Equal(-1, lUnit.GetTransitionAtItem(2));
     }
