@@ -194,11 +194,11 @@ public sealed partial class Unit : cUnit
                             case eTrail.Backwards: if (w > mCurrentPositionIndex) { continue; } break;
                             case eTrail.Position: if (w != mCurrentPositionIndex) { continue; } break;
                             case eTrail.Custom: short ci = mCurrentPositionIndex;
-                                bool y3, y4, y7, y8;
-                                y7 = w > mCustomForwardSteps + ci;
-                                y8 = w < ci - mCustomBackwardSteps;
-                                y3 = y8 == false; y4 = y7 == false;
-                                if (((y3 & y4)) == false) { continue; } break;
+                                bool lNotBehind, lNotAhead, lAhead, lBehind;
+                                lAhead = w > mCustomForwardSteps + ci;
+                                lBehind = w < ci - mCustomBackwardSteps;
+                                lNotBehind = lBehind == false; lNotAhead = lAhead == false;
+                                if (((lNotBehind & lNotAhead)) == false) { continue; } break;
                         }
 
                         for (z = 0; z <= Convert.ToInt16(p.SizeNOffset.Height - 1); z += 1)
