@@ -696,7 +696,7 @@ public sealed partial class Unit : cUnit
 
             gbrush = null;
             if (mStrengthBrush != -1) {if (mPFO.StrengthBrushes.ContainsKey(Convert.ToUInt16(mStrengthBrush)) == true)
-                gbrush = (StrengthBrush)mPFO.StrengthBrushes[Convert.ToUInt16(mStrengthBrush)]; }
+                gbrush = mPFO.StrengthBrushes[Convert.ToUInt16(mStrengthBrush)]; }
 
             for (x = 0; x <= Convert.ToInt16(p.SizeNOffset.Width - 1); x += 1)
             {
@@ -712,15 +712,15 @@ public sealed partial class Unit : cUnit
                                 float q = gbrush.StrengthAt(ref xx, ref yy, ref vv, ref ss);
                                 fresult = q;	
                             } else { fresult = 0; }
-                            if (fresult >= mMinThreshold && fresult <= mMaxThreshold) { fresult = fresult; } else { fresult = float.MinValue; }
+                            if (!(fresult >= mMinThreshold && fresult <= mMaxThreshold)) { fresult = float.MinValue; }
                             break;
                         default: Color c, c1; c = bmp.GetPixel(x, y); c1 = bmp.GetPixel(x, y); double qq, qq1; qq1 = Weakest;
-                            qq = (1.00 - ((double)c1.B / (double)255)) * ((double)((double)qq1 / (double)1));
+                            qq = (1.00 - c1.B / 255.0) * qq1;
                             double qw;
                             qw = Strongest;
-                            fresult = Convert.ToSingle((((double)c.B / (double)255) * ((double)((double)qw / (double)1))) + ((double)qq));
+                            fresult = Convert.ToSingle(c.B / 255.0 * qw + qq);
 
-                            if (fresult >= mMinThreshold && fresult <= mMaxThreshold) { fresult = fresult; } else { fresult = float.MinValue; }
+                            if (!(fresult >= mMinThreshold && fresult <= mMaxThreshold)) { fresult = float.MinValue; }
                             break;
                     }
                     mReadyStrengths[x].Add(fresult);
