@@ -500,7 +500,7 @@ internal unsafe partial class Module1
                 int itemId = (int)(GetMenuItemID(hSourceMenu, i));
                 if (0 == itemId)
                 {
-                    AppendMenuA(hTargetMenu, 2048u, 0u, (sbyte*)0);
+                    AppendMenuA(hTargetMenu, 2048u, 0u, null);
                 }
                 else
                 {
